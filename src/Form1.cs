@@ -19,10 +19,10 @@ namespace WindowsFormsApp1
             // generate map and change base asset to an OpenStreetMap
 
             UltraGeographicMap ultraGeographicMap = new UltraGeographicMap();
-            OpenStreetMapImagery temp_osm = new OpenStreetMapImagery();
-            temp_osm.DownloadingImage += Openstreet_DownloadingImage;
-            temp_osm.CancellingImage += Openstreet_CancellingImage;
-            ultraGeographicMap.SetImagery(temp_osm);
+            OpenStreetMapImagery openstreet = new OpenStreetMapImagery();
+            openstreet.DownloadingImage += Openstreet_DownloadingImage;
+            openstreet.CancellingImage += Openstreet_CancellingImage;
+            ultraGeographicMap.SetImagery(openstreet);
             ultraGeographicMap.Dock = DockStyle.Fill;
             ultraGeographicMap.Zoomable = true;
 
