@@ -34,7 +34,7 @@ namespace WindowsFormsApp1
         private void Openstreet_DownloadingImage(object sender, DownloadingMultiScaleImageEventArgs args)
         {
             // Each tile download gets its own WebClient so it can be cancelled individually.
-            args.AlternateDownloadHandler = (u, o, a) =>
+            args.AlternateDownloadHandler = (uri, state, done) =>
             {
                 WebClient client = new WebClient();
                 client.Headers.Add(HttpRequestHeader.Referer, "https://www.mapviewer.example/overview");
@@ -43,20 +43,20 @@ namespace WindowsFormsApp1
                 {
                     // The key check makes a download that was cancelled or already removed a
                     // no-op, so cancelled tiles are never handed back to the map.
-                    if (RequestedTiles.ContainsKey(u.ToString()))
+                    if (RequestedTiles.ContainsKey(uri.ToString()))
                     {
                         if (e.Error == null && e.Cancelled == false)
                         {
-                            a(u, o, e.Result);
+                            done(uri, state, e.Result);
                         }
-                        RequestedTiles.Remove(u.ToString());
+                        RequestedTiles.Remove(uri.ToString());
                     }
                 };
-                // Keyed by args.Uri while the completion handler looks up u.ToString(); both must
+                // Keyed by args.Uri while the completion handler looks up uri.ToString(); both must
                 // yield the same string, or completions are dropped and entries linger. Add throws
                 // if the same tile is requested twice while pending.
                 RequestedTiles.Add(args.Uri, client);
-                client.DownloadDataAsync(u, o);
+                client.DownloadDataAsync(uri, state);
             };
         }
 
